@@ -121,15 +121,15 @@ internal class SkillImageClient
         // Only job submissions pass a key, so the service can recognise a repeated submission from
         // the same record.
         if (requestKey != null) req.Headers["Idempotency-Key"] = requestKey;
-        if (body != null)
-        {
-            byte[] b = Encoding.UTF8.GetBytes(json.Serialize(body));
-            req.ContentType = "application/json";
-            req.ContentLength = b.Length;
-            using (Stream s = req.GetRequestStream()) s.Write(b, 0, b.Length);
-        }
         try
         {
+            if (body != null)
+            {
+                byte[] b = Encoding.UTF8.GetBytes(json.Serialize(body));
+                req.ContentType = "application/json";
+                req.ContentLength = b.Length;
+                using (Stream s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+            }
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return json.DeserializeObject(r.ReadToEnd());
         }

@@ -131,26 +131,21 @@ internal class ImageService
         }
         Dictionary<string, object> account = Account(req);
         if (route == "GET v1/me") return new { balance = account["balance"], model = account["model"] };
-        if (route == "POST v1/jobs")
+        if (route == "POST v1/jobs" || route == "GET v1/requests/ID")
         {
-            string key = req.Headers["Idempotency-Key"];
-            if (string.IsNullOrEmpty(key)) throw new Problem(400, "missing_request_key", "缺少 Idempotency-Key。");
-            string scoped = Str(account, "code") + "/" + key;
-            if (Part("requests").ContainsKey(scoped)) { Dictionary<string, object> seen = Job(account, Str(Part("requests"), scoped)); return new { id = seen["id"], status = seen["status"] }; }
-            Dictionary<string, object> b = Dict(json.DeserializeObject(body));
-            int count = Convert.ToInt32(b["count"]), balance = Convert.ToInt32(account["balance"]);
-            if (count > balance) throw new Problem(402, "insufficient_balance", "额度不足，请联系管理员。");
-            account["balance"] = balance - count;
-            string id = Guid.NewGuid().ToString("N");
-            Part("jobs")[id] = new Dictionary<string, object> { { "id", id }, { "account", account["code"] }, { "size", Str(b, "size") }, { "count", count }, { "status", "running" }, { "ready", DateTime.UtcNow.AddSeconds(delay).Ticks } };
-            Part("requests")[scoped] = id;
-            Save();
-            Dictionary<string, object> job = Job(account, id);
-            return new { id = id, status = job["status"] };
-        }
-        if (route == "GET v1/requests/ID")
-        {
-            string scoped = Str(account, "code") + "/" + p[2];
+            // A key already seen answers its job again and charges nothing.
+            string scoped = Str(account, "code") + "/" + (route == "POST v1/jobs" ? req.Headers["Idempotency-Key"] : p[2]);
+            if (route == "POST v1/jobs" && !Part("requests").ContainsKey(scoped))
+            {
+                Dictionary<string, object> b = Dict(json.DeserializeObject(body));
+                int count = Convert.ToInt32(b["count"]), balance = Convert.ToInt32(account["balance"]);
+                if (count > balance) throw new Problem(402, "insufficient_balance", "额度不足，请联系管理员。");
+                account["balance"] = balance - count;
+                string id = Guid.NewGuid().ToString("N");
+                Part("jobs")[id] = new Dictionary<string, object> { { "id", id }, { "account", account["code"] }, { "size", Str(b, "size") }, { "count", count }, { "status", "running" }, { "ready", DateTime.UtcNow.AddSeconds(delay).Ticks } };
+                Part("requests")[scoped] = id;
+                Save();
+            }
             if (!Part("requests").ContainsKey(scoped)) throw new Problem(404, "request_not_found", "服务器未收到此请求。");
             Dictionary<string, object> job = Job(account, Str(Part("requests"), scoped));
             return new { id = job["id"], status = job["status"] };

@@ -62,6 +62,11 @@ internal class SkillImageClient
     private static string Get(string key, string fallback = null) { return flags.ContainsKey(key) ? flags[key][flags[key].Count - 1] : fallback; }
     private static bool Has(string key) { return flags.ContainsKey(key); }
     /// <summary>
+    /// Reads --wait as 0 to 900 seconds; the submitting commands call it before sending, and Poll
+    /// again when it starts.
+    /// </summary>
+    private static int Wait() { int wait; if (!int.TryParse(Get("wait", "0"), out wait) || wait < 0 || wait > 900) throw new Exception("--wait 应为0至900秒。"); return wait; }
+    /// <summary>
     /// Casts without checking, so a response that is not a JSON object throws InvalidCastException,
     /// which Main reports only with its generic message.
     /// </summary>
@@ -241,6 +246,7 @@ internal class SkillImageClient
             return;
         }
         if (!Has("approved")) throw new Exception("素材方案确认后才能生成；确认后使用 --approved。");
+        Wait();
         Dictionary<string, object> cred = Credentials();
         Directory.CreateDirectory(dir);
         if (File.Exists(output) || File.Exists(record)) throw new Exception("输出或任务记录已存在。请用 resume 查询；若服务器确认没有此任务且已获重试授权，可用 retry --record 原记录 --approved 恢复，不要删除记录。");
@@ -248,9 +254,9 @@ internal class SkillImageClient
         for (int i = 1; i <= count; i++)
         {
             // One image keeps the stem and several get numbered suffixes, so count 3 checks
-            // cover-01.png through cover-03.png.
-            string v = Path.Combine(dir, stem + (count == 1 ? "" : "-" + i.ToString("00")) + ".png");
-            if (File.Exists(v)) throw new Exception("候选图片文件已存在，请使用新的版本名。");
+            // cover-01 through cover-03, with every extension Download may write.
+            foreach (string ext in new[] { "png", "jpg", "webp" })
+                if (File.Exists(Path.Combine(dir, stem + (count == 1 ? "" : "-" + i.ToString("00")) + "." + ext))) throw new Exception("候选图片文件已存在，请使用新的版本名。");
         }
         Dictionary<string, object> r = new Dictionary<string, object>
         {
@@ -338,6 +344,7 @@ internal class SkillImageClient
         // Approval is checked before any file or credential is read, since this path may submit a
         // new paid job.
         if (!Has("approved")) throw new Exception("重试可能产生生图费用；用户明确授权后使用 retry --record 原记录 --approved。");
+        Wait();
         string record = Get("record");
         if (string.IsNullOrEmpty(record) || !File.Exists(record)) throw new Exception("请提供原任务记录 --record。");
         Dictionary<string, object> cred = Credentials();
@@ -398,9 +405,7 @@ internal class SkillImageClient
     /// </summary>
     private static void Poll(Dictionary<string, object> cred, Dictionary<string, object> record, string recordPath)
     {
-        int wait;
-        if (!int.TryParse(Get("wait", "0"), out wait) || wait < 0 || wait > 900) throw new Exception("--wait 应为0至900秒。");
-        DateTime until = DateTime.UtcNow.AddSeconds(wait);
+        DateTime until = DateTime.UtcNow.AddSeconds(Wait());
         while (true)
         {
             Dictionary<string, object> job = Dict(Request(Str(cred, "service"), "/v1/jobs/" + Str(record, "job_id"), "GET", null, Str(cred, "token")));

@@ -32,7 +32,8 @@ internal class ImageService
         }
     }
 
-    private static JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 100 * 1024 * 1024, RecursionLimit = 100 };
+    private static JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 100 * 1024 * 1024 };
+    private const string Model = "stand-in-image";
     private static string dataPath;
     private static int delay;
     /// <summary>Holds "accounts" by invite code, "requests" by account and request key, and "jobs" by id.</summary>
@@ -66,7 +67,7 @@ internal class ImageService
 
     /// <summary>
     /// Ends a running job once its delay has passed: a size that is not WIDTHxHEIGHT within 1 to
-    /// 4096 fails it, else each image is rendered once and kept with its hash.
+    /// 4096 fails it, else one blank image is rendered and kept, with its hash, for every file.
     /// </summary>
     private static void Advance(Dictionary<string, object> job)
     {
@@ -81,11 +82,9 @@ internal class ImageService
         else
         {
             List<object> files = new List<object>();
+            byte[] png = Blank(w, h);
             for (int i = 1; i <= Convert.ToInt32(job["count"]); i++)
-            {
-                byte[] png = Blank(w, h);
                 files.Add(new Dictionary<string, object> { { "index", i }, { "format", "png" }, { "width", w }, { "height", h }, { "has_alpha", true }, { "sha256", Sha(png) }, { "data", Convert.ToBase64String(png) } });
-            }
             job["files"] = files;
             job["status"] = "succeeded";
         }
@@ -127,10 +126,10 @@ internal class ImageService
             a["device"] = device;
             a["token"] = Guid.NewGuid().ToString("N");
             Save();
-            return new { token = a["token"], balance = a["balance"], model = a["model"] };
+            return new { token = a["token"], balance = a["balance"], model = Model };
         }
         Dictionary<string, object> account = Account(req);
-        if (route == "GET v1/me") return new { balance = account["balance"], model = account["model"] };
+        if (route == "GET v1/me") return new { balance = account["balance"], model = Model };
         if (route == "POST v1/jobs" || route == "GET v1/requests/ID")
         {
             // A key already seen answers its job again and charges nothing.
@@ -192,7 +191,7 @@ internal class ImageService
         foreach (string invite in invites)
         {
             string[] c = invite.Split(new[] { ':' }, 2);
-            if (!Part("accounts").ContainsKey(c[0])) Part("accounts")[c[0]] = new Dictionary<string, object> { { "code", c[0] }, { "balance", c.Length > 1 ? int.Parse(c[1]) : 0 }, { "model", "stand-in-image" } };
+            if (!Part("accounts").ContainsKey(c[0])) Part("accounts")[c[0]] = new Dictionary<string, object> { { "code", c[0] }, { "balance", c.Length > 1 ? int.Parse(c[1]) : 0 } };
         }
         Save();
         HttpListener listener = new HttpListener();

@@ -196,11 +196,11 @@ internal class SkillImageClient
     /// </summary>
     private static Dictionary<string, object> Payload()
     {
-        string prompt = Get("prompt-file");
-        if (string.IsNullOrEmpty(prompt) || !File.Exists(prompt)) throw new Exception("请提供UTF-8提示词文件 --prompt-file。");
-        string p = File.ReadAllText(prompt, Encoding.UTF8);
+        string promptFile = Get("prompt-file");
+        if (string.IsNullOrEmpty(promptFile) || !File.Exists(promptFile)) throw new Exception("请提供UTF-8提示词文件 --prompt-file。");
+        string prompt = File.ReadAllText(promptFile, Encoding.UTF8);
         // The limit counts UTF-16 code units of the decoded text, not bytes.
-        if (p.Length < 1 || p.Length > 16000) throw new Exception("提示词长度应为1至16000字。");
+        if (prompt.Length < 1 || prompt.Length > 16000) throw new Exception("提示词长度应为1至16000字。");
         int count;
         // A missing --count means 1; values such as 0, 5 or non-numeric text are refused.
         if (!int.TryParse(Get("count", "1"), out count) || count < 1 || count > 4) throw new Exception("每次可生成1至4张。");
@@ -221,7 +221,7 @@ internal class SkillImageClient
         if (command == "generate" && images.Count > 0) throw new Exception("有参考图时请使用 edit。");
         return new Dictionary<string, object>
         {
-            { "operation", command }, { "prompt", p }, { "size", Get("size", "1536x1024") },
+            { "operation", command }, { "prompt", prompt }, { "size", Get("size", "1536x1024") },
             { "quality", Get("quality", "medium") }, { "count", count }, { "images", images }
         };
     }

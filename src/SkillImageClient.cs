@@ -28,8 +28,8 @@ internal class SkillImageClient
         public int Status;
         public string Code;
 
-        public ServiceProblem(string s, int status, string code)
-            : base(s)
+        public ServiceProblem(string message, int status, string code)
+            : base(message)
         {
             Status = status;
             Code = code;
@@ -167,15 +167,15 @@ internal class SkillImageClient
     {
         string service = ServiceUrl(Get("service", defaultService));
         Directory.CreateDirectory(privateDir);
-        string did = Path.Combine(privateDir, "device-id.txt");
+        string deviceFile = Path.Combine(privateDir, "device-id.txt");
         // The device id is created once and reused, so reactivating the same machine sends the
         // same id.
-        if (!File.Exists(did)) File.WriteAllText(did, Guid.NewGuid().ToString("N"));
+        if (!File.Exists(deviceFile)) File.WriteAllText(deviceFile, Guid.NewGuid().ToString("N"));
         Console.Error.Write("请输入管理员发放的邀请码：");
         // The invite code is read from stdin after a prompt on stderr, so stdout carries only the
         // JSON result.
         string input = Console.ReadLine();
-        Dictionary<string, object> r = Dict(Request(service, "/v1/activate", "POST", new { code = input, device = File.ReadAllText(did).Trim() }, null));
+        Dictionary<string, object> r = Dict(Request(service, "/v1/activate", "POST", new { code = input, device = File.ReadAllText(deviceFile).Trim() }, null));
         Dictionary<string, object> cred = new Dictionary<string, object> { { "service", service }, { "token", r["token"] } };
         // Stores the normalized service root with the token, replacing any earlier credential;
         // every later command takes both the service and the token from here, not from flags.

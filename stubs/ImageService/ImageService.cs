@@ -111,8 +111,8 @@ internal class ImageService
     private static object Answer(HttpListenerRequest req, string body)
     {
         // The route names the path with its ids replaced, e.g. "GET v1/jobs/ID/files/N".
-        string[] p = req.Url.AbsolutePath.Trim('/').Split('/');
-        string[] shape = (string[])p.Clone();
+        string[] segments = req.Url.AbsolutePath.Trim('/').Split('/');
+        string[] shape = (string[])segments.Clone();
         if (shape.Length > 2) shape[2] = "ID";
         if (shape.Length > 4) shape[4] = "N";
         string route = req.HttpMethod + " " + string.Join("/", shape);
@@ -133,7 +133,7 @@ internal class ImageService
         if (route == "POST v1/jobs" || route == "GET v1/requests/ID")
         {
             // A key already seen answers its job again and charges nothing.
-            string scoped = Str(account, "code") + "/" + (route == "POST v1/jobs" ? req.Headers["Idempotency-Key"] : p[2]);
+            string scoped = Str(account, "code") + "/" + (route == "POST v1/jobs" ? req.Headers["Idempotency-Key"] : segments[2]);
             if (route == "POST v1/jobs" && !Part("requests").ContainsKey(scoped))
             {
                 Dictionary<string, object> b = Dict(json.DeserializeObject(body));
@@ -151,7 +151,7 @@ internal class ImageService
         }
         if (route == "GET v1/jobs/ID")
         {
-            Dictionary<string, object> job = Job(account, p[2]);
+            Dictionary<string, object> job = Job(account, segments[2]);
             List<object> files = new List<object>();
             if (job.ContainsKey("files"))
                 foreach (object f in (System.Collections.IEnumerable)job["files"])
@@ -164,10 +164,10 @@ internal class ImageService
         }
         if (route == "GET v1/jobs/ID/files/N")
         {
-            Dictionary<string, object> job = Job(account, p[2]);
+            Dictionary<string, object> job = Job(account, segments[2]);
             if (job.ContainsKey("files"))
                 foreach (object f in (System.Collections.IEnumerable)job["files"])
-                    if (Str(Dict(f), "index") == p[4]) return Convert.FromBase64String(Str(Dict(f), "data"));
+                    if (Str(Dict(f), "index") == segments[4]) return Convert.FromBase64String(Str(Dict(f), "data"));
             throw new Problem(404, "file_not_found", "图片不存在。");
         }
         throw new Problem(404, "not_found", "接口不存在。");
@@ -190,8 +190,8 @@ internal class ImageService
         // A code already in the data keeps its account; a new one starts with its credits.
         foreach (string invite in invites)
         {
-            string[] c = invite.Split(new[] { ':' }, 2);
-            if (!Part("accounts").ContainsKey(c[0])) Part("accounts")[c[0]] = new Dictionary<string, object> { { "code", c[0] }, { "balance", c.Length > 1 ? int.Parse(c[1]) : 0 } };
+            string[] codeAndCredits = invite.Split(new[] { ':' }, 2);
+            if (!Part("accounts").ContainsKey(codeAndCredits[0])) Part("accounts")[codeAndCredits[0]] = new Dictionary<string, object> { { "code", codeAndCredits[0] }, { "balance", codeAndCredits.Length > 1 ? int.Parse(codeAndCredits[1]) : 0 } };
         }
         Save();
         HttpListener listener = new HttpListener();

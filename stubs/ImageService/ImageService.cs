@@ -83,8 +83,9 @@ internal class ImageService
         {
             List<object> files = new List<object>();
             byte[] png = Blank(w, h);
+            string sha = Sha(png), base64 = Convert.ToBase64String(png);
             for (int i = 1; i <= Convert.ToInt32(job["count"]); i++)
-                files.Add(new Dictionary<string, object> { { "index", i }, { "format", "png" }, { "width", w }, { "height", h }, { "has_alpha", true }, { "sha256", Sha(png) }, { "data", Convert.ToBase64String(png) } });
+                files.Add(new Dictionary<string, object> { { "index", i }, { "format", "png" }, { "width", w }, { "height", h }, { "has_alpha", true }, { "sha256", sha }, { "data", base64 } });
             job["files"] = files;
             job["status"] = "succeeded";
         }
